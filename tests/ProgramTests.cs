@@ -41,12 +41,12 @@ namespace Untabifier.Tests {
             string a = Write("a.txt", "\tx\ty\n");
             string b = Write("b.txt", "z\t\n");
 
-            string output = Run("-t2", "a.txt", "b.txt");
+            string output = Run("-t2", "a.txt", "b.txt").Replace("\r", "");
 
             Assert.Equal("  x  y\n", File.ReadAllText(a));
             Assert.Equal("z  \n", File.ReadAllText(b));
-            Assert.Contains(a + ":\nReplaced 2 tabs:", output.Replace("\r", ""));
-            Assert.Contains(b + ":\nReplaced 1 tabs:", output.Replace("\r", ""));
+            Assert.Contains(a + ":\nReplaced 2 tabs:", output);
+            Assert.Contains(b + ":\nReplaced 1 tabs:", output);
         }
 
         [Fact]
