@@ -17,7 +17,7 @@ namespace Untabifier {
 
             foreach (string arg in args) {
                 if(arg.StartsWith("-t")) {
-                    if(int.TryParse(arg.Substring(2), out value)) {
+                    if(int.TryParse(arg.Substring(2), out value) && value >= 0) {
                         tabSize = value;
                     } else {
                         Console.WriteLine("ERROR: Unable to parse change in tab size");
@@ -25,7 +25,7 @@ namespace Untabifier {
                 } else if(arg.StartsWith("-m")) {
                     // Converts a wildcard into an anchored regex: "*.cpp" becomes "^(.*)\.cpp$".
                     // Only '*' and '.' are translated, so other regex characters keep their regex
-                    // meaning.
+                    // meaning; a pattern that is not a valid regex is reported as an error.
                     string filter = "^";
 
                     for(int i = 2; i < arg.Length; i++) {
@@ -44,7 +44,11 @@ namespace Untabifier {
                     filter += "$";
 
                     if(arg.Length > 2) {
-                        matches.Add(new Regex(filter));
+                        try {
+                            matches.Add(new Regex(filter));
+                        } catch(ArgumentException) {
+                            Console.WriteLine("ERROR: Match argument is not a valid pattern: {0}", arg);
+                        }
                     } else {
                         Console.WriteLine("ERROR: Match argument must not be empty");
                     }
