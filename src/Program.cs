@@ -162,8 +162,8 @@ namespace Untabifier {
                 using (FileStream read = f.OpenRead()) {
                     // Advances by a fixed 1024 per pass while the read returns numberOfBytesRead,
                     // so the loop ends once pos reaches the length seen at open time.
-                    for(; pos < read.Length; pos += 1024) {
-                        int numberOfBytesRead = read.Read(data, 0, 1024);
+                    for(; pos < read.Length; pos += data.Length) {
+                        int numberOfBytesRead = read.Read(data, 0, data.Length);
                         for(int i = 0; i < numberOfBytesRead; i++) {
                             // The scan works on raw bytes, so only single-byte tab values are
                             // replaced; multi-byte encodings where 0x09 appears inside other
