@@ -116,10 +116,10 @@ namespace Untabifier {
                 DirectoryInfo current = dirs.Dequeue();
                 Console.WriteLine("Searching in:   {0}", current.FullName);
 
-                FileInfo[] currFile = current.GetFiles();
+                FileInfo[] currentFiles = current.GetFiles();
                 int count = 0;
 
-                foreach(FileInfo f in currFile) {
+                foreach(FileInfo f in currentFiles) {
                     foreach(Regex r in matches) {
                         // Patterns are tested against the bare file name, not the path, and the
                         // first match is enough to add a file once.
@@ -130,7 +130,7 @@ namespace Untabifier {
                         }
                     }
                 }
-                Console.WriteLine("Files matched:  {0}/{1}", count, currFile.Length);
+                Console.WriteLine("Files matched:  {0}/{1}", count, currentFiles.Length);
 
                 DirectoryInfo[] subdirs = current.GetDirectories();
                 Console.WriteLine("Subdirectories: {0}", subdirs.Length);
