@@ -157,8 +157,7 @@ namespace Untabifier {
             long pos = 0;
             // The whole converted file is held in memory before the original is overwritten, so
             // the source is read fully before any write begins.
-            using(MemoryStream mem = new MemoryStream())
-            using(BufferedStream buf = new BufferedStream(mem)) {
+            using(MemoryStream mem = new MemoryStream()) {
                 using (FileStream read = f.OpenRead()) {
                     // Advances by a fixed 1024 per pass while the read returns numberOfBytesRead,
                     // so the loop ends once pos reaches the length seen at open time.
